@@ -53,8 +53,7 @@ namespace AlgoLorririaMt25
             {
                 case JobOperation.WriteReadVerify:
 
-                    // {2:X4} is used to format the ConfigurationState byte array.
-                    Logger.Info("   DUT{0} - Verify - Device Register {1:X2}, {2:X4} ", _parms.DutId, _parms.StatusRegisterState, _parms.ConfigurationState);
+                    Logger.Info("   DUT{0} - Verify - Device Register {1:X2}, {2:X2} {3:X2} ", _parms.DutId, _parms.StatusRegisterState, _parms.ConfigurationState[0], _parms.ConfigurationState[1]);
 
                     VerifyStatusRegister();                         // verify Status Register value
 
@@ -75,16 +74,14 @@ namespace AlgoLorririaMt25
 
         private void VerifyStatusRegister()
         {
-            //------- Read Status Register value, verify Status Register is default: 
+            //------- Read Status Register value, verify it holds the value AlgoMt25Register recorded:
             SQspiCommandParameters cmdReadStatus = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0x000, 0x000);
             spiApiResponse readResponse = _api.ReadDataFifo(cmdReadStatus, 0, 1, 1, out byte[] readData);
             if (readResponse.Fail) 
                 throw new ViperException(ErrorCodes.ApiReadError, "Fail to Read Status Register - " + readResponse.ResponseString + " - " + readResponse.ResponseValue.ToString("X") +" " );
 
-            // This class expects the status register to read back as 0x00, not as the StatusReg
-            // that was configured.
-            if (readData[0] != 0x00)
-                throw new ViperException(ErrorCodes.DeviceWriteError, string.Format("Status Register - Bit:[7-0] - Expected: 0x00 - Actual: 0x{0:X2} ", readData[0]));
+            if (readData[0] != _parms.StatusRegisterState)
+                throw new ViperException(ErrorCodes.DeviceWriteError, string.Format("Status Register - Bit:[7-0] - Expected: 0x{0:X2} - Actual: 0x{1:X2} ", _parms.StatusRegisterState, readData[0]));
         }
 
         private void VerifyNonvolatileConfigurationRegister()
