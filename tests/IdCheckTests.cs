@@ -1,4 +1,5 @@
 using AlgoApi;
+using ViperExceptions;
 using Xunit;
 
 namespace Tests
@@ -13,6 +14,17 @@ namespace Tests
             algo.PreRegionOperations[0].Run();
 
             Assert.Equal(Chip.Serial, algo.Parameters.UniqueId);
+        }
+
+        [Fact]
+        public void IdCheckRefusesAChipWithAnotherId()
+        {
+            var algo = Chip.NewAlgorithm(out AlgoFpgaApiv04 chip, new byte[] { 0x20, 0xBA, 0x21 });
+
+            var e = Assert.Throws<ViperException>(() => algo.PreRegionOperations[0].Run());
+
+            Assert.Equal(ErrorCodes.IdVerificationFailed, e.ErrorCode);
+            Assert.Null(algo.Parameters.UniqueId);
         }
     }
 }
