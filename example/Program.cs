@@ -72,7 +72,7 @@ namespace Example
         /// <summary>The region's image: the content, filled up with 0xFF to the region's size.</summary>
         public static byte[] Image(byte[] content, MemoryRegionV4 region)
         {
-            var image = new byte[region.NumUserPages * region.BytesPerPage];
+            var image = new byte[RegionBytes(region)];
             Array.Fill(image, (byte)0xFF);
             content.CopyTo(image, 0);
             return image;
@@ -133,9 +133,11 @@ namespace Example
             }
         }
 
+        private static long RegionBytes(MemoryRegionV4 region) => region.NumUserPages * region.BytesPerPage;
+
         private static byte[] Repeat(byte[] pattern, MemoryRegionV4 region)
         {
-            var data = new byte[region.NumUserPages * region.BytesPerPage];
+            var data = new byte[RegionBytes(region)];
             for (long offset = 0; offset < data.Length; offset += pattern.Length)
                 pattern.AsSpan(0, (int)Math.Min(pattern.Length, data.Length - offset)).CopyTo(data.AsSpan((int)offset));
             return data;
@@ -144,7 +146,7 @@ namespace Example
         /// <summary>The region in subranges of MaxSubRangeSize bytes, or whole without it.</summary>
         private static IEnumerable<(long Start, int Length)> SubRanges(MemoryRegionV4 region)
         {
-            long total = region.NumUserPages * region.BytesPerPage;
+            long total = RegionBytes(region);
             long size = region.RegionFeature.TryGetValue("MaxSubRangeSize", out string max) ? long.Parse(max) : total;
             for (long start = 0; start < total; start += size)
                 yield return (start, (int)Math.Min(size, total - start));
@@ -166,7 +168,7 @@ namespace Example
 
         private static byte[] Produce(MemoryRegionV4 region, IProduceData operation)
         {
-            var data = new byte[region.NumUserPages * region.BytesPerPage];
+            var data = new byte[RegionBytes(region)];
             foreach (var (start, length) in SubRanges(region))
             {
                 var slice = new MultiSlice(new byte[length], length / region.SliceSizeBytes, start);
