@@ -83,26 +83,30 @@ namespace AlgoLorririaMt25
             {
                 case JobOperation.WriteReadVerify:
 
-                    // Only the first die with a known status decides what happens. If a die
-                    // already reads 0x00 (disabled, OTP) while Enabled is selected, the job is
-                    // aborted, because that state can't be undone. If a die already matches the
-                    // selection, the method returns without writing or checking the remaining
-                    // dies.
+                    // Every die is checked. If a die already reads 0x00 (disabled, OTP) while
+                    // Enabled is selected, the job is aborted, because that state can't be undone.
+                    // Only when every die already matches the selection does the method return
+                    // without writing.
+                    bool allDiesMatch = true;
                     for (uint die = 0; die < _parms.DieCnt; die++)
                     {
                         wearStatus = ReadWearLevelingStatus(die * _parms.DieOffset);
                         if (wearStatus == 0x00 && WearLevelingSelection == WearLevelingSetup.EnabledWearLevelingDefault)
                             throw new ViperException(ErrorCodes.TestAbort, string.Format("Wear Leveling Status is already set - Expected:0x{0:X} - Actual:0x{1:X} ", (byte)WearLevelingSelection, wearStatus));
-                        if (wearStatus == (byte)WearLevelingSelection)
-                        {
-                            Logger.Info("Nothing to do - Wear Leveling has the correct state - Expected:0x{0:X} - Actual:0x{1:X} ", (byte)WearLevelingSelection, wearStatus);
-                            return;
-                        }
+                        if (wearStatus != (byte)WearLevelingSelection)
+                            allDiesMatch = false;
+                    }
+                    if (allDiesMatch)
+                    {
+                        Logger.Info("Nothing to do - Wear Leveling has the correct state - Expected:0x{0:X} - Actual:0x{0:X} ", (byte)WearLevelingSelection);
+                        return;
                     }
 
-                    // Runs for every die whenever the selection still differs. The shown code has
-                    // no path that turns wear leveling back on.
-                    DisableWearLeveling();
+                    // Only a Disabled selection writes the one-time disable, to every die. No
+                    // command turns wear leveling back on, so an Enabled selection that a die
+                    // doesn't report is left to the verify below to fail.
+                    if (WearLevelingSelection == WearLevelingSetup.DisabledWearLeveling)
+                        DisableWearLeveling();
 
                     VerifyWearLevelingStatus();
                     break;

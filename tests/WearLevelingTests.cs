@@ -45,9 +45,21 @@ namespace Tests
         }
 
         [Fact]
-        public void EnablingOnADisabledDieAbortsTheJob()
+        public void DisablingReachesEveryDieWhenOnlyTheFirstIsAlreadyDisabled()
         {
             Chip.Write(_chip, 0x9B, 0, 0x17, 0x01, 0xFE);
+            _wearLeveling.WearLevelingSelection = WearLevelingSetup.DisabledWearLeveling;
+            _wearLeveling.Run();
+
+            Assert.Equal(0x00, Chip.WearStatus(_chip, _algo.DieOffset));
+        }
+
+        [Theory]
+        [InlineData(0u)]
+        [InlineData(1u)]
+        public void EnablingOnADisabledDieAbortsTheJob(uint die)
+        {
+            Chip.Write(_chip, 0x9B, die * _algo.DieOffset, 0x17, 0x01, 0xFE);
 
             var e = Assert.Throws<ViperException>(_wearLeveling.Run);
 
