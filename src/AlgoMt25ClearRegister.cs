@@ -57,7 +57,7 @@ namespace AlgoLorririaMt25
                 // The payload byte 0x00 written here must match the 0x00 that VerifyStatusRegister
                 // expects on readback.
                 cmd = new SQspiCommandParameters("Write Register", 0x01, 1, 0, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
-                response = (spiApiResponse)_api.WriteCmdFifoData(cmd, 0, new byte[1] { 0x00 }, true, true);
+                response = _api.WriteCmdFifoData(cmd, 0, new byte[1] { 0x00 }, true, true);
                 if (response.Fail)
                     throw new ViperException(ErrorCodes.HardwareTimeout, string.Format(" Failed to write Status Register - Status: {0:X}  ", response.ResponseValue));
 
@@ -65,7 +65,7 @@ namespace AlgoLorririaMt25
                 // VerifyNonvolatileConfigurationRegister compares against, so the payload and that
                 // check must change together.
                 cmd = new SQspiCommandParameters("Write Register", 0xB1, 1, 0, 1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
-                response = (spiApiResponse)_api.WriteCmdFifoData(cmd, 0, new byte[2] { 0xFF, 0xFF }, true, true);
+                response = _api.WriteCmdFifoData(cmd, 0, new byte[2] { 0xFF, 0xFF }, true, true);
                 if (response.Fail)
                     throw new ViperException(ErrorCodes.HardwareTimeout, string.Format(" Failed to write Nonvolatile Configuration Register - Status: {0:X}  ", response.ResponseValue));
 
@@ -87,7 +87,7 @@ namespace AlgoLorririaMt25
             byte[] readDatBuf;
             // Reads one byte into readDatBuf; the index 0 access below relies on the call
             // succeeding, so the Fail check has to stay ahead of it.
-            response = (spiApiResponse)_api.ReadDataFifo(cmd, 0x00, 0x1, 0x1, out readDatBuf);
+            response = _api.ReadDataFifo(cmd, 0x00, 0x1, 0x1, out readDatBuf);
             if (response.Fail)
                 throw new ViperException(ErrorCodes.IdVerificationFailed, $"Fail to Read Status Register - {response.ResponseString} - {response.ResponseValue:X} ");
 
@@ -111,7 +111,7 @@ namespace AlgoLorririaMt25
             byte[] readDatBuf;
             // Reads two bytes, since this register is 16 bits wide; both bytes are checked below,
             // so the requested length must stay at 2.
-            response = (spiApiResponse)_api.ReadDataFifo(cmd, 0x00, 0x1, 0x2, out readDatBuf);
+            response = _api.ReadDataFifo(cmd, 0x00, 0x1, 0x2, out readDatBuf);
             if (response.Fail)
                 throw new ViperException(ErrorCodes.IdVerificationFailed, $"Fail to Read Nonvolatile Configuration Register - {response.ResponseString} - {response.ResponseValue:X} ");
 

@@ -89,9 +89,9 @@ namespace AlgoLorririaMt25
                         command = new SQspiCommandParameters("Program OTP Array Control Byte", 0x42, 0x1, 0x1, 0x1, 4, 0, 0, 5, 6, 0xFFFFFFFE, 0, uint.MaxValue);
                     }
 
-                    // The enum is cast through int to byte, giving 0xFE or 0xFF; the call waits
+                    // The enum is cast to byte, giving 0xFE or 0xFF; the call waits
                     // and polls BUSY so the readback below sees the finished write.
-                    var resultsprg = _api.WriteCmdFifoData(command, 0x00000040, new byte[] { (byte)(int)OtpControlByte }, waitWhile:true, pollBUSY:true);
+                    var resultsprg = _api.WriteCmdFifoData(command, 0x00000040, new byte[] { (byte)OtpControlByte }, waitWhile:true, pollBUSY:true);
                     if (resultsprg.Fail) 
                     {
                         throw new ViperException(ErrorCodes.ProgramError, $" Failed to write OTP Array Control Byte - Status: {resultsprg.ResponseValue:X}");
@@ -149,9 +149,9 @@ namespace AlgoLorririaMt25
                 throw new ViperException(ErrorCodes.HardwareError, "Failed to Read OTP Array Control Byte - " + resultsrd.ResponseString);
             }
 
-            if ((byte)(int)OtpControlByte != controlByteData[0])
+            if ((byte)OtpControlByte != controlByteData[0])
             {
-                throw new ViperException(ErrorCodes.VerifyError, $" Failed to Verify OTP Array Control Byte: Expected:0x{(byte)(int)OtpControlByte:X2} - Actual:0x{controlByteData[0]:X2} ");
+                throw new ViperException(ErrorCodes.VerifyError, $" Failed to Verify OTP Array Control Byte: Expected:0x{(byte)OtpControlByte:X2} - Actual:0x{controlByteData[0]:X2} ");
             }
 
             Logger.Info($"OTP Array Control Byte: {controlByteData[0]:X2}");

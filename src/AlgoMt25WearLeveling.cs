@@ -150,7 +150,7 @@ namespace AlgoLorririaMt25
                 // DieOffset. This is a one-time change.
                 byte[] cmdParam = new byte[3] { 0x17, 0x01, 0xfe };
                 
-                spiApiResponse response = _apiV04.WriteCmdFifoData(cmdWriteWearLevel, (uint)(die * _parms.DieOffset), cmdParam);
+                spiApiResponse response = _apiV04.WriteCmdFifoData(cmdWriteWearLevel, die * _parms.DieOffset, cmdParam);
                 if (response.Fail) throw new ViperException(ErrorCodes.DeviceWriteError, "Disable Wear Leveling - Write Error - value: 0x" + response.ResponseValue.ToString("X8") + " ");
             }
         }

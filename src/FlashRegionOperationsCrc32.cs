@@ -116,10 +116,8 @@ namespace AlgoLorririaMt25
         }
         public void EndWrite(IMultiSlice slice)
         {
-            // The write is finished through the same end call and 9000 timeout that verify uses;
-            // this needs _api to be an AlgoFpgaApi at run time, or the cast throws
-            // InvalidCastException.
-            spiApiResponse sp = ((AlgoFpgaApi)_api).EndVerifyData(9000U);            // Same as verify End
+            // The write is finished through the same end call and 9000 timeout that verify uses.
+            spiApiResponse sp = _api.EndVerifyData(9000U);            // Same as verify End
             if (sp.Fail)
             {
                 _api.SetCrcLoadValue(0, DutCrcMode.NeverLoad);
@@ -290,9 +288,7 @@ namespace AlgoLorririaMt25
         }
         public void EndWrite(IMultiSlice slice)
         {
-            // Needs _api to be an AlgoFpgaApi at run time, or the cast throws
-            // InvalidCastException.
-            spiApiResponse sp = ((AlgoFpgaApi)_api).EndVerifyData(9000U);               // Same as Program End
+            spiApiResponse sp = _api.EndVerifyData(9000U);               // Same as Program End
             if (sp.Fail)
             {
                 _api.SetCrcLoadValue(0, DutCrcMode.NeverLoad);         // Terminating Verify CRC32 checking
@@ -460,7 +456,7 @@ namespace AlgoLorririaMt25
         }
         public void EndWrite(IMultiSlice slice)
         {
-            spiApiResponse sp = ((AlgoFpgaApi)_api).EndVerifyData(9000U);               // Same as Program End
+            spiApiResponse sp = _api.EndVerifyData(9000U);               // Same as Program End
             if (sp.Fail)
             {
                 throw new ViperException(ErrorCodes.BlankCheckFail,
