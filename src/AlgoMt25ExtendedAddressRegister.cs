@@ -80,10 +80,10 @@ namespace AlgoLorririaMt25
                                                                                     0xFFFFFFFEU,
                                                                                     0U,
                                                                                     0xFFFFFFFFU);
-                    spiApiResponse sResponse = _api.WriteCmdFifoData(cmdPar,
-                                                        0,
-                                                        new[] { ExtendedAddressReg },
-                                                        true, true);
+                    _api.WriteCmdFifoData(cmdPar,
+                                          0,
+                                          new[] { ExtendedAddressReg },
+                                          true, true);
                     // The write response is not checked here; the read-back in VerifyRegister is
                     // what catches a failed write, by comparing the chip value with
                     // ExtendedAddressReg.

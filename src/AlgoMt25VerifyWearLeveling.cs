@@ -94,9 +94,7 @@ namespace AlgoLorririaMt25
             if (readData.Length != 64)                
                 throw new ViperException(ErrorCodes.DeviceReadError, string.Format("Wear Level Status - unexpected value length from device - {0} !!! ", readData.Length));
 
-            var wearLevelStat = readData[0];
-
-            return wearLevelStat;
+            return readData[0];
         }
 
         #endregion
