@@ -10,7 +10,7 @@ namespace AlgoLorririaMt25
 {
     /// <summary>
     /// Runs as a device setup step: it writes the register for PROGRAM, reads it back for PROGRAM
-    /// and PROGRAM_VERIFY, and only logs it for the zero-valued operation.
+    /// and PROGRAM_VERIFY, and only logs it for CurrentState.
     /// </summary>
     [Serializable]
     public class AlgoMt25ExtendedAddressRegister : IRun, IOperation
@@ -92,9 +92,9 @@ namespace AlgoLorririaMt25
                 case JobOperation.PROGRAM_VERIFY:
                     VerifyRegister();
                     break;
-                // default(JobOperation) is the enum member with value zero, so only that operation
-                // reaches this read-and-log branch; any other operation does nothing.
-                case default(JobOperation):
+                // Only CurrentState reaches this read-and-log branch; any other operation does
+                // nothing.
+                case JobOperation.CurrentState:
                     SQspiCommandParameters cmdParRead = new SQspiCommandParameters("Read Extended Address Register",  // string MemOpName
                                                                                    0xC8U,                            // uint opCode
                                                                                    1U,                               // uint OpCodeLength

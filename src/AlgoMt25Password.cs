@@ -224,7 +224,7 @@ namespace AlgoLorririaMt25
             // to the register.
             if (UserEnabled && RandomEnabled)
             {
-                errors.Add(new DriverValidationError(200, $"Choose Only 1 Option: User Input Password or Random Generated Password"));
+                errors.Add(new DriverValidationError(AlgoErrors.ParameterOutOfRange, $"Choose Only 1 Option: User Input Password or Random Generated Password"));
                 return true;
             }
 
@@ -232,7 +232,7 @@ namespace AlgoLorririaMt25
             // is compared and reversed as an 8-byte register value.
             if (Password.Length != _defaultPassword.Length)
             {
-                errors.Add(new DriverValidationError(200, $"Invalid Password Register definition length, Password Register definition must be 8 bytes in length. Current Password register definition length: {Password.Length}"));
+                errors.Add(new DriverValidationError(AlgoErrors.ParameterOutOfRange, $"Invalid Password Register definition length, Password Register definition must be 8 bytes in length. Current Password register definition length: {Password.Length}"));
                 return true;
             }
 

@@ -187,7 +187,7 @@ namespace AlgoLorririaMt25
             //--- Validate Status Register (1 Byte)
             if ((StatusReg | _parms.StatusRegisterMask) != _parms.StatusRegisterMask)
             {
-                errors.Add(new DriverValidationError(200, String.Format("Invalid value in Status Register - Value:0x{0:X2} - Usable bit Mask:0x{1:X2} ", StatusReg, _parms.StatusRegisterMask))); result = true;
+                errors.Add(new DriverValidationError(AlgoErrors.ParameterOutOfRange, String.Format("Invalid value in Status Register - Value:0x{0:X2} - Usable bit Mask:0x{1:X2} ", StatusReg, _parms.StatusRegisterMask))); result = true;
             }
 
             //--- Validate Nonvolatile Configuration Register (2 Byte)
@@ -197,7 +197,7 @@ namespace AlgoLorririaMt25
             
                 if ((NonVolatileConfReg[1] & dummyCyclesMsb[1]) != dummyCyclesMsb[1])
                 { 
-                    errors.Add(new DriverValidationError(200, "Invalid value in Configuration Register - Bits 0 and 1 must be 1.")); 
+                    errors.Add(new DriverValidationError(AlgoErrors.ParameterOutOfRange, "Invalid value in Configuration Register - Bits 0 and 1 must be 1.")); 
                     result = true; 
                 }
             }
@@ -206,7 +206,7 @@ namespace AlgoLorririaMt25
             // Example: 0xBF fails, because shifting right by 6 gives 2, and 2 % 2 is 0.
             if ((NonVolatileConfReg[1] >> 6) % 2 == 0)
             {
-                errors.Add(new DriverValidationError(200, "Invalid Output Driver Setting in Configuration Register - Value: " + BitConverter.ToString(NonVolatileConfReg) + " - Usable bit Mask: " + BitConverter.ToString(_parms.ConfRegisterMask)));
+                errors.Add(new DriverValidationError(AlgoErrors.ParameterOutOfRange, "Invalid Output Driver Setting in Configuration Register - Value: " + BitConverter.ToString(NonVolatileConfReg) + " - Usable bit Mask: " + BitConverter.ToString(_parms.ConfRegisterMask)));
                 result = true;
             }
 
@@ -215,7 +215,7 @@ namespace AlgoLorririaMt25
             int xipConfigS1_S3_Bits = (NonVolatileConfReg[0] & 0x0E) >> 1;
             if (xipConfigS1_S3_Bits == 5 || xipConfigS1_S3_Bits == 6)
             {
-                errors.Add(new DriverValidationError(200, "Invalid XIP Setting in Configuration Register - Value: " + BitConverter.ToString(NonVolatileConfReg) + " - Usable bit Mask: " + BitConverter.ToString(_parms.ConfRegisterMask)));
+                errors.Add(new DriverValidationError(AlgoErrors.ParameterOutOfRange, "Invalid XIP Setting in Configuration Register - Value: " + BitConverter.ToString(NonVolatileConfReg) + " - Usable bit Mask: " + BitConverter.ToString(_parms.ConfRegisterMask)));
                 result = true;
             }
 
