@@ -73,8 +73,8 @@ namespace AlgoLorririaMt25
             if (_parms.DoHighLowVerify)
                 _setSupply.Run();
 
-            SQspiCommandParameters cmd = new SQspiCommandParameters("Erase Command - 64K", 0xD8, 1, 1, 1, 3, 0, 0, 112, 6, 4294967135, 128, 4294967215);
-            if (_parms.Support4ByteAddressing) { cmd = new SQspiCommandParameters("Erase Command - 64K", 0xD8, 1, 1, 1, 4, 0, 0, 112, 6, 4294967135, 128, 4294967215); }
+            SQspiCommandParameters cmd = new SQspiCommandParameters("Erase Command - 64K", 0xD8, 1, 1, 1, 3, 0, 0, 112, 6, 0xFFFFFF5F, 128, 0xFFFFFFAF);
+            if (_parms.Support4ByteAddressing) { cmd = new SQspiCommandParameters("Erase Command - 64K", 0xD8, 1, 1, 1, 4, 0, 0, 112, 6, 0xFFFFFF5F, 128, 0xFFFFFFAF); }
 
             // NumUserPages / 256 gives the number of 64 KiB sectors, which is 2048 for 524288
             // pages. Note that _startingPage advances by 32 while the address is _startingPage *
