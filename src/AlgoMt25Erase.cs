@@ -77,11 +77,11 @@ namespace AlgoLorririaMt25
             if (_parms.Support4ByteAddressing) { cmd = new SQspiCommandParameters("Erase Command - 64K", 0xD8, 1, 1, 1, 4, 0, 0, 112, 6, 0xFFFFFF5F, 128, 0xFFFFFFAF); }
 
             // NumUserPages / 256 gives the number of 64 KiB sectors, which is 2048 for 524288
-            // pages. Note that _startingPage advances by 32 while the address is _startingPage *
-            // 65536, so each pass covers 32 sectors at a 2 MiB stride.
-            for (uint _startingPage = 0; _startingPage < (_parms.NumUserPages / 256); _startingPage += 32)
+            // pages. _startingSector advances by 32, so each pass erases the next 32 sectors
+            // (2 MiB) from _startingSector * 65536.
+            for (uint _startingSector = 0; _startingSector < (_parms.NumUserPages / 256); _startingSector += 32)
             {
-                uint _address = _startingPage * 65536;
+                uint _address = _startingSector * 65536;
                 _apiV04.EraseDevice(cmd, 32, 65536, _address, 65536);
                 // Each batch gets up to 20000 ms to finish; a failure aborts the erase and reports
                 // the starting address of that batch.
